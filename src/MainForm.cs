@@ -1406,7 +1406,7 @@ namespace DalneNor
                     // Verify via HeadlessAuthEngine offline login check
                     HeadlessAuthEngine.SyncGoMmoLauncherIni(_baseDir, _cfg);
                     HeadlessAuthEngine.EnsureR3EngineLanguage(_baseDir);
-                    HeadlessLaunchResult result = await HeadlessAuthEngine.RunHeadlessLoginAsync(_baseDir, _cfg, identity, password, verifyOnly: true);
+                    HeadlessLaunchResult result = await HeadlessAuthEngine.RunHeadlessLoginAsync(_baseDir, _cfg, identity, password, writeOnly: true);
                     if (!result.Ok)
                     {
                         SetAuthMessage(result.ErrorMessage, Color.FromArgb(255, 108, 92));
@@ -1552,7 +1552,7 @@ namespace DalneNor
                 SetProgress($"Launching {acc.DisplayName} (RF Online 4.55)...", $"{_cfg.Host}:{_cfg.AuthPort}", 100);
                 Log($"Launching {acc.DisplayName} ({acc.Email}) via headless GoMMO auth...");
 
-                HeadlessLaunchResult launch = await HeadlessAuthEngine.RunHeadlessLoginAsync(_baseDir, _cfg, acc.Email, acc.Password, verifyOnly: false);
+                HeadlessLaunchResult launch = await HeadlessAuthEngine.RunHeadlessLoginAsync(_baseDir, _cfg, acc.Email, acc.Password, writeOnly: false);
                 if (!launch.Ok)
                 {
                     Log($"Launch failed for {acc.DisplayName}: {launch.ErrorMessage}");

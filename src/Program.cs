@@ -221,7 +221,7 @@ namespace DalneNor
             return Path.Combine(folder, "accounts.dat");
         }
 
-        public static List<AccountEntry> Load(string customPath)
+        public static List<AccountEntry> Load(string customPath = null)
         {
             var list = new List<AccountEntry>();
             string p = string.IsNullOrEmpty(customPath) ? GetVaultPath() : customPath;
@@ -259,7 +259,7 @@ namespace DalneNor
             return list;
         }
 
-        public static void Save(List<AccountEntry> accounts, string customPath)
+        public static void Save(List<AccountEntry> accounts, string customPath = null)
         {
             string p = string.IsNullOrEmpty(customPath) ? GetVaultPath() : customPath;
             try
