@@ -91,6 +91,10 @@ def live_status():
 
 
 class Http(BaseHTTPRequestHandler):
+    # Keeps connections open between requests, as the launcher's HTTP client expects.
+    protocol_version = "HTTP/1.1"
+    disable_nagle_algorithm = True
+
     def send(self, code, body, ctype="application/json"):
         if not isinstance(body, bytes):
             body = (json.dumps(body) if ctype == "application/json" else body).encode("utf-8")
