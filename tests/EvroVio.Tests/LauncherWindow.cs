@@ -40,10 +40,13 @@ namespace EvroVio.Tests
             Invoker.Invoke(a);
         }
 
-        // Clicks a control the way a user's click reaches its Click handlers.
-        public static void Click(Control c)
+        // Clicks a control the way a user's click reaches its Click handlers; without waiting when
+        // the click opens a modal window.
+        public static void Click(Control c, bool wait = true)
         {
-            Run(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty }));
+            Action click = () => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+            if (wait) Run(click);
+            else Invoker.BeginInvoke(click);
         }
     }
 

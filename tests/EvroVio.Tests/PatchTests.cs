@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using DalneNor;
@@ -67,6 +68,15 @@ namespace EvroVio.Tests
                 var resolve = typeof(MainForm).GetMethod("ResolveUnderBaseDir", BindingFlags.Instance | BindingFlags.NonPublic);
                 var refused = Assert.Throws<TargetInvocationException>(() => resolve.Invoke(w.Form, new object[] { "../outside.txt" }));
                 Assert.IsType<InvalidDataException>(refused.InnerException);
+            }
+            // Without FullClientUrl the button only tells where to set it.
+            using (var w = new LauncherWindow(_s.NewClient(withClient: false, extraUpdate: "FullClientUrl=\n")))
+            {
+                UiThread.Click(w.Ui(() => w.Get<Control>("_btnPlay")), wait: false);
+                w.WaitFor(() => Application.OpenForms.Count > 1);
+                Assert.Equal("RF Overclock — Full Client Downloader", w.Ui(() => Application.OpenForms.Cast<Form>().Last().Text));
+                w.Ui(() => Application.OpenForms.Cast<Form>().Last().Close());
+                Assert.Equal("DOWNLOAD CLIENT", w.Ui(() => w.Get<OverclockButton>("_btnPlay").Text));
             }
         }
 
