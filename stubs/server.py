@@ -188,7 +188,6 @@ def main():
     p.add_argument("--game", type=int, default=27830)
     p.add_argument("--auth", type=int, default=27831)
     args = p.parse_args()
-    ThreadingHTTPServer.daemon_threads = True
     servers = [ThreadingHTTPServer(("127.0.0.1", args.http), Http),
                TcpServer(("127.0.0.1", args.game), Game),
                TcpServer(("127.0.0.1", args.auth), Login)]
