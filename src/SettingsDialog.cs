@@ -118,21 +118,11 @@ namespace DalneNor
 
         private static string ReadValue(List<string> lines, string section, string key, string fallback)
         {
-            string currentSection = "";
-            foreach (string raw in lines)
-            {
-                string trimmed = raw.Trim();
-                if (trimmed.StartsWith("[") && trimmed.EndsWith("]"))
-                {
-                    currentSection = trimmed.Substring(1, trimmed.Length - 2).Trim();
-                    continue;
-                }
-                int eq = trimmed.IndexOf('=');
-                if (eq > 0 && currentSection.Equals(section, StringComparison.OrdinalIgnoreCase)
-                    && trimmed.Substring(0, eq).Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
-                    return trimmed.Substring(eq + 1).Trim();
-            }
-            return fallback;
+            int insertAt;
+            int i = FindKey(lines, section, key, out insertAt);
+            if (i < 0) return fallback;
+            string trimmed = lines[i].Trim();
+            return trimmed.Substring(trimmed.IndexOf('=') + 1).Trim();
         }
 
         private static bool ReadBool(List<string> lines, string section, string key, bool fallback)
@@ -147,12 +137,12 @@ namespace DalneNor
             return Math.Max(0m, Math.Min(1m, v));
         }
 
-        // Replaces the key's line in its section, or adds the key after the section's last line,
-        // or adds the section at the end of the file.
-        private static void SetValue(List<string> lines, string section, string key, string value)
+        // The index of the key's line in its section, or -1. insertAt is the line after the
+        // section's last non-blank line, or -1 when the file has no such section.
+        private static int FindKey(List<string> lines, string section, string key, out int insertAt)
         {
             string currentSection = "";
-            int insertAt = -1;
+            insertAt = -1;
             for (int i = 0; i < lines.Count; i++)
             {
                 string trimmed = lines[i].Trim();
@@ -164,12 +154,22 @@ namespace DalneNor
                 }
                 if (!currentSection.Equals(section, StringComparison.OrdinalIgnoreCase)) continue;
                 int eq = trimmed.IndexOf('=');
-                if (eq > 0 && trimmed.Substring(0, eq).Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
-                {
-                    lines[i] = key + "=" + value;
-                    return;
-                }
+                if (eq > 0 && trimmed.Substring(0, eq).Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) return i;
                 if (trimmed.Length > 0) insertAt = i + 1;
+            }
+            return -1;
+        }
+
+        // Replaces the key's line in its section, or adds the key after the section's last line,
+        // or adds the section at the end of the file.
+        private static void SetValue(List<string> lines, string section, string key, string value)
+        {
+            int insertAt;
+            int i = FindKey(lines, section, key, out insertAt);
+            if (i >= 0)
+            {
+                lines[i] = key + "=" + value;
+                return;
             }
             if (insertAt >= 0)
             {
