@@ -16,17 +16,23 @@ namespace EvroVio.Tests
         private static Control Start()
         {
             Control invoker = null;
+            Exception failed = null;
             var ready = new ManualResetEventSlim();
             var t = new Thread(() =>
             {
-                invoker = new Control();
-                invoker.CreateControl();
+                try
+                {
+                    invoker = new Control();
+                    invoker.CreateControl();
+                }
+                catch (Exception ex) { failed = ex; }
                 ready.Set();
-                Application.Run();
+                if (failed == null) Application.Run();
             }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            ready.Wait();
+            if (!ready.Wait(30000)) throw new TimeoutException("the UI thread did not start");
+            if (failed != null) throw new InvalidOperationException("WinForms could not start", failed);
             return invoker;
         }
 
