@@ -523,15 +523,16 @@ namespace DalneNor
                 };
                 using (Process p = Process.Start(psi))
                 {
-                    // Reads stdout to the end before waiting, so a full pipe buffer cannot block
-                    // the helper. ReadToEnd returns only when the helper closes stdout, so the 3.5
-                    // s limit applies from that point.
-                    string stdout = p.StandardOutput.ReadToEnd();
+                    // Reads both pipes in the background, so a full pipe buffer cannot block the
+                    // helper and the 3.5 s limit applies from the start.
+                    Task<string> stdoutTask = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(3500))
                     {
                         try { p.Kill(); } catch { }
                         return null;
                     }
+                    string stdout = stdoutTask.Result;
                     if (p.ExitCode == 0 && stdout.IndexOf("ONLINE", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         string[] lines = stdout.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using DalneNor;
 using Xunit;
@@ -37,6 +39,13 @@ namespace EvroVio.Tests
             cfg.AuthPort = StandIns.FreePort();
             Assert.Equal("OFFLINE", HeadlessAuthEngine.ProbeStatusViaRflauncher(dir, cfg, out players));
             Assert.Equal(-1, players);
+
+            // A sign-in server that takes the connection and never answers: the probe gives up.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            cfg.AuthPort = ((IPEndPoint)silent.LocalEndpoint).Port;
+            Assert.Null(HeadlessAuthEngine.ProbeStatusViaRflauncher(dir, cfg, out players));
+            silent.Stop();
 
             File.Delete(HeadlessAuthEngine.GetAuthHelperPath(dir));
             Assert.Null(HeadlessAuthEngine.ProbeStatusViaRflauncher(dir, cfg, out players));
