@@ -143,7 +143,7 @@ namespace DalneNor
             var asm = System.Reflection.Assembly.GetExecutingAssembly();
             using (var s = asm.GetManifestResourceStream("EvroVio.banner.jpg"))
             {
-                if (s != null) _bannerImg = Image.FromStream(s);
+                if (s != null) using (var img = Image.FromStream(s)) _bannerImg = new Bitmap(img);
             }
             using (var s = asm.GetManifestResourceStream("EvroVio.app.ico"))
             {
