@@ -786,7 +786,14 @@ namespace DalneNor
         private void RenderAccountList()
         {
             _pnlAccountList.SuspendLayout();
+            var oldRows = new Control[_pnlAccountList.Controls.Count];
+            _pnlAccountList.Controls.CopyTo(oldRows, 0);
             _pnlAccountList.Controls.Clear();
+            foreach (var oldRow in oldRows)
+            {
+                foreach (Control c in oldRow.Controls) c.Font.Dispose();
+                oldRow.Dispose();
+            }
             _lblAccountHdr.Text = $"ACCOUNTS ({_accounts.Count})";
 
             _lnkLogoutAll.Visible = _accounts.Count >= 2;
