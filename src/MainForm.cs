@@ -1546,7 +1546,7 @@ namespace DalneNor
                     Log("Auth engine (System\\rfoc-auth.exe) missing — downloading from patch server...");
                     string dir = Path.GetDirectoryName(authHelperPath);
                     if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                    using (var helperResp = await _http.GetAsync(_cfg.PatchBaseUrl + "System/rfoc-auth.exe"))
+                    using (var helperResp = await _http.GetAsync(_cfg.PatchBaseUrl + HeadlessAuthEngine.AuthHelperUrlPath))
                     {
                         helperResp.EnsureSuccessStatusCode();
                         byte[] bytes = await helperResp.Content.ReadAsByteArrayAsync();
