@@ -395,15 +395,15 @@ namespace DalneNor
             btnWeb.Click += (o, e) => OpenUrl(_cfg.WebsiteUrl);
             leftCard.Controls.Add(btnWeb);
 
-            var btnGuide = MakeUtilButton("GAME FOLDER", 357, 216, 109);
-            btnGuide.Click += (o, e) => 
+            var btnGameFolder = MakeUtilButton("GAME FOLDER", 357, 216, 109);
+            btnGameFolder.Click += (o, e) => 
             {
                 if (!string.IsNullOrEmpty(_cfg.DiscordUrl) && _cfg.DiscordUrl.Length > 20)
                     OpenUrl(_cfg.DiscordUrl);
                 else
                     Process.Start("explorer.exe", _baseDir);
             };
-            leftCard.Controls.Add(btnGuide);
+            leftCard.Controls.Add(btnGameFolder);
 
             // 5. RIGHT CARD: ACCOUNT SIGN IN / ADD (510 - 764)
             var acctCard = new Panel { Location = new Point(510, 274), Size = new Size(410, 254), BackColor = Color.FromArgb(19, 23, 33) };
