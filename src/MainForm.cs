@@ -227,7 +227,7 @@ namespace DalneNor
 
         private void BuildUI()
         {
-            // 1. HERO SECTION (1 - 226)
+            // HERO SECTION (1 - 226)
             var hero = new Panel { Location = new Point(1, 1), Size = new Size(938, 226), BackColor = Color.FromArgb(13, 16, 23) };
             hero.MouseDown += StartDrag;
             hero.Paint += (s, pe) =>
@@ -302,7 +302,7 @@ namespace DalneNor
             hero.Controls.Add(_lblServerStatus);
 
 
-            // 3. FULL RATES STRIP (234 - 264)
+            // FULL RATES STRIP (234 - 264)
             var strip = new Panel { Location = new Point(20, 234), Size = new Size(900, 30), BackColor = Color.FromArgb(22, 26, 37) };
             strip.Paint += (s, pe) =>
             {
@@ -328,7 +328,7 @@ namespace DalneNor
             };
             strip.Controls.Add(lblRates);
 
-            // 4. LEFT CARD: NEWS, LOG & UTILITIES (274 - 528)
+            // LEFT CARD: NEWS, LOG & UTILITIES (274 - 528)
             var leftCard = new Panel { Location = new Point(20, 274), Size = new Size(478, 254), BackColor = Color.FromArgb(19, 23, 33) };
             leftCard.Paint += (s, pe) =>
             {
@@ -405,7 +405,7 @@ namespace DalneNor
             };
             leftCard.Controls.Add(btnGameFolder);
 
-            // 5. RIGHT CARD: ACCOUNT SIGN IN / ADD (510 - 764)
+            // RIGHT CARD: ACCOUNT SIGN IN / ADD (274 - 528)
             var acctCard = new Panel { Location = new Point(510, 274), Size = new Size(410, 254), BackColor = Color.FromArgb(19, 23, 33) };
             acctCard.Paint += (s, pe) =>
             {
@@ -582,7 +582,7 @@ namespace DalneNor
             acctCard.Controls.Add(_lnkLogoutAll);
 
 
-            // 6. PLAY & PATCH BOTTOM DOCK (538 - 620)
+            // PLAY & PATCH BOTTOM DOCK (538 - 620)
             var dock = new Panel { Location = new Point(20, 538), Size = new Size(900, 82), BackColor = Color.FromArgb(16, 20, 29) };
             dock.Paint += (s, pe) =>
             {
