@@ -284,9 +284,9 @@ namespace DalneNor
                     return;
                 }
 
-                string fullPath = Path.GetDirectoryName(p);
-                if (!string.IsNullOrEmpty(fullPath) && !Directory.Exists(fullPath))
-                    Directory.CreateDirectory(fullPath);
+                string dir = Path.GetDirectoryName(p);
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                    Directory.CreateDirectory(dir);
 
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 string json = serializer.Serialize(list);
